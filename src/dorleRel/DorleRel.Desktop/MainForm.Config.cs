@@ -17,9 +17,9 @@ public sealed partial class MainForm
             DeselectQuery();
             ShowMessage("Dados do servidor atualizados.", true);
         };
-        btnExport.Click += (_, _) => ExportQueries();
-        btnImport.Click += (_, _) => ImportQueries();
-        btnEmpresa.Click += async (_, _) => ShowMessage(await _companyRegister.RegisterAsync(), true);
+        btnExport.Click += async (_, _) => await ExportQueriesAsync();
+        btnImport.Click += async (_, _) => await ImportQueriesAsync();
+        btnEmpresa.Click += async (_, _) => await ManualEmpresaAsync();
 
         var actions = new FlowLayoutPanel
         {
@@ -122,6 +122,16 @@ public sealed partial class MainForm
     }
 
     // Acoes
+
+    /// <summary>Recarrega tudo o que o serviço guarda: sistemas, consultas, resultados, empresas, configurações e painel.</summary>
+    private async Task LoadAllAsync()
+    {
+        await LoadSistemaAsync();
+        await LoadAdvancedAsync();
+        await RefreshDashboardAsync();
+    }
+
+    private void DeselectQuery() => _qList.SelectedItems.Clear();
 
     private async Task SavePortAsync()
     {

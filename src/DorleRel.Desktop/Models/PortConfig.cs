@@ -1,0 +1,6 @@
+namespace DorleRel.Desktop.Models;
+
+public sealed class PortConfig
+{
+    public string Porta { get; set; } = "";
+}
