@@ -5,6 +5,7 @@ cd "$(dirname "$0")/.."
 ROOT=$PWD
 
 dotnet build -v q -nologo stubs/DorleRel.Service
+mcs -nologo -out:stubs/update/DorleRel-Setup.exe stubs/update/Setup.cs
 dotnet build -v q -nologo src/DorleRel.Desktop.csproj
 
 BIN=$ROOT/src/bin/Debug/net48

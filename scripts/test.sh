@@ -20,6 +20,7 @@ su postgres -c "psql -qtAc \"SELECT 1 FROM pg_database WHERE datname = 'dorlerel
 PGPASSWORD=dorlerel psql -q -h localhost -U dorlerel -d dorlerel -f tests/db/seed.sql 2>&1 | grep -v NOTICE || true
 
 dotnet build -v q -nologo stubs/DorleRel.Service
+mcs -nologo -out:stubs/update/DorleRel-Setup.exe stubs/update/Setup.cs
 dotnet build -v q -nologo tests/DorleRel.Desktop.Tests
 
 BIN=$ROOT/tests/DorleRel.Desktop.Tests/bin/Debug/net48

@@ -11,21 +11,22 @@ internal static class Ui
 {
     private const int Timeout = 60000;
     private const BindingFlags Members = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+    private static Thread _thread = null!;
     private static readonly SynchronizationContext Context = StartLoop();
 
     private static SynchronizationContext StartLoop()
     {
         SynchronizationContext? context = null;
         var ready = new ManualResetEventSlim();
-        var thread = new Thread(() =>
+        _thread = new Thread(() =>
         {
             context = new WindowsFormsSynchronizationContext();
             SynchronizationContext.SetSynchronizationContext(context);
             ready.Set();
             Application.Run();
         }) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
+        _thread.SetApartmentState(ApartmentState.STA);
+        _thread.Start();
         ready.Wait();
         return context!;
     }
@@ -46,7 +47,7 @@ internal static class Ui
 
     public static T Wait<T>(Task<T> task) => task.Wait(Timeout) ? task.Result : throw new TimeoutException("A ação não terminou.");
 
-    public static T Run<T>(Func<T> action) => Wait(Start(() => Task.FromResult(action())));
+    public static T Run<T>(Func<T> action) => Thread.CurrentThread == _thread ? action() : Wait(Start(() => Task.FromResult(action())));
 
     public static void Run(Action action) => Run(() => { action(); return true; });
 
