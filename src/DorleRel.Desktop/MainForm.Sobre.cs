@@ -37,8 +37,8 @@ public sealed partial class MainForm
         var row = new Panel { Height = 30 };
         Label value = url == null ? new Label() : new LinkLabel { LinkColor = Brand, ActiveLinkColor = BrandDark };
         value.Text = text;
-        value.Dock = DockStyle.Fill;
-        value.TextAlign = ContentAlignment.MiddleLeft;
+        value.AutoSize = true; // no Mono o LinkLabel ancorado corta o texto na vertical
+        value.Location = new Point(190, 7);
         if (value is LinkLabel link) link.LinkClicked += (_, _) => OpenUrl(url!);
         row.Controls.Add(value);
         row.Controls.Add(new Label { Text = caption, Dock = DockStyle.Left, Width = 190, Font = Theme.Label, TextAlign = ContentAlignment.MiddleLeft });

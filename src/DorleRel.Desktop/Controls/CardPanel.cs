@@ -1,11 +1,11 @@
 namespace DorleRel.Desktop;
 
-/// <summary>Cartão branco com borda; título e subtítulo opcionais e controles empilhados abaixo.</summary>
+/// <summary>Cartão branco arredondado; título e subtítulo opcionais e controles empilhados abaixo.</summary>
 public class CardPanel : Panel
 {
     public CardPanel()
     {
-        SetStyle(ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
+        DoubleBuffered = ResizeRedraw = true;
         Dock = DockStyle.Top;
         AutoSize = true;
         AutoSizeMode = AutoSizeMode.GrowAndShrink;
@@ -13,28 +13,24 @@ public class CardPanel : Panel
         Padding = new Padding(22, 16, 22, 18);
     }
 
-    public CardPanel(string title, string subtitle) : this()
-    {
-        Put(new Label { Text = title, Height = 30, Font = Theme.CardTitle, ForeColor = Theme.Text, AutoEllipsis = true });
-        Put(new Label { Text = subtitle, Height = 28, ForeColor = Theme.Muted, AutoEllipsis = true });
-    }
+    public CardPanel(string title, string subtitle) : this() => Stack(
+        new Label { Text = title, Height = 30, Font = Theme.CardTitle, ForeColor = Theme.Text, AutoEllipsis = true },
+        new Label { Text = subtitle, Height = 28, ForeColor = Theme.Muted, AutoEllipsis = true });
 
     /// <summary>Empilha os controles (Dock Top) na ordem dada, abaixo do que já está no cartão.</summary>
     public CardPanel Stack(params Control[] controls)
     {
-        foreach (var control in controls) Put(control);
+        foreach (var control in controls)
+        {
+            control.Dock = DockStyle.Top;
+            Controls.Add(control);
+            control.BringToFront();
+        }
         return this;
     }
 
-    private void Put(Control control)
-    {
-        control.Dock = DockStyle.Top;
-        Controls.Add(control);
-        control.BringToFront();
-    }
-
-    // altura = soma dos filhos empilhados (não depende do AutoSize de Panel, que varia entre WinForms e Mono);
-    // escondido, Visible dos filhos é falso: mantém a altura até voltar a aparecer
+    // Altura = soma dos filhos empilhados, sem depender do AutoSize de Panel (difere entre WinForms e Mono).
+    // Escondido, os filhos dizem Visible = false: mantém a altura até voltar a aparecer.
     private int ContentHeight() => !Visible ? Height : Padding.Vertical + Controls.Cast<Control>()
         .Where(c => c.Visible && c.Dock is DockStyle.Top or DockStyle.Bottom).Sum(c => c.Height);
 

@@ -10,7 +10,7 @@ public sealed class CheckDropDown : Control
 
     public CheckDropDown()
     {
-        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
+        DoubleBuffered = ResizeRedraw = true;
         Size = new Size(240, 32);
         Font = Theme.Body;
         Cursor = Cursors.Hand;
@@ -37,7 +37,7 @@ public sealed class CheckDropDown : Control
         base.OnMouseDown(e);
         if (e.Button != MouseButtons.Left) return;
         _menu?.Dispose();
-        _menu = new ContextMenuStrip { ShowImageMargin = false, ShowCheckMargin = true, Font = Font };
+        _menu = new ContextMenuStrip { ShowImageMargin = false, ShowCheckMargin = true, Font = Font, MinimumSize = new Size(Width, 0) };
         foreach (var (id, label) in _items)
         {
             var entry = new ToolStripMenuItem(label) { CheckOnClick = true, Checked = _checked.Contains(id) };
@@ -51,7 +51,7 @@ public sealed class CheckDropDown : Control
         if (_items.Count == 0) _menu.Items.Add(new ToolStripMenuItem("Nenhuma opção disponível") { Enabled = false });
         // a lista fica aberta enquanto se marcam os itens
         _menu.Closing += (_, ce) => ce.Cancel = ce.CloseReason == ToolStripDropDownCloseReason.ItemClicked;
-        _menu.MinimumSize = new Size(Width, 0);
+        _menu.Closed += (_, _) => Invalidate();
         _menu.Show(this, new Point(0, Height));
     }
 
@@ -59,19 +59,13 @@ public sealed class CheckDropDown : Control
     {
         var g = e.Graphics;
         g.Clear(Parent?.BackColor ?? Theme.Card);
-        var rect = new Rectangle(0, 0, Width - 1, Height - 1);
-        Theme.FillRound(g, rect, 4, Enabled ? Theme.Card : Theme.Surface, _menu?.Visible == true ? Theme.Brand : Theme.Border);
+        Theme.FillRound(g, new Rectangle(0, 0, Width - 1, Height - 1), 4, Enabled ? Theme.Card : Theme.Surface, _menu?.Visible == true ? Theme.Brand : Theme.Border);
         var labels = CheckedIds.Select(LabelOf).ToList();
-        var text = labels.Count == 0 ? _placeholder : string.Join(", ", labels);
-        TextRenderer.DrawText(g, text, Font, Rectangle.FromLTRB(10, 0, Width - 30, Height),
-            labels.Count == 0 || !Enabled ? Theme.Muted : Theme.Text,
-            TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
-        // seta para baixo
-        using var pen = new Pen(Theme.Muted, 1.6f);
+        Theme.Write(g, labels.Count == 0 ? _placeholder : string.Join(", ", labels), Font, Rectangle.FromLTRB(10, 0, Width - 30, Height),
+            labels.Count == 0 || !Enabled ? Theme.Muted : Theme.Text);
+        using var pen = new Pen(Theme.Muted, 1.6f); // seta para baixo
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        var cx = Width - 16;
-        var cy = Height / 2;
-        g.DrawLines(pen, new[] { new Point(cx - 4, cy - 2), new Point(cx, cy + 2), new Point(cx + 4, cy - 2) });
+        g.DrawLines(pen, new Point[] { new(Width - 20, Height / 2 - 2), new(Width - 16, Height / 2 + 2), new(Width - 12, Height / 2 - 2) });
     }
 
     protected override void Dispose(bool disposing)

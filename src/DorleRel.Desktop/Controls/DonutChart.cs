@@ -1,6 +1,6 @@
 namespace DorleRel.Desktop;
 
-/// <summary>Rosca com o total e a legenda no meio; sem dados mostra EmptyText.</summary>
+/// <summary>Rosca com o total e CenterCaption no meio e a legenda ao lado; sem dados mostra EmptyText.</summary>
 public sealed class DonutChart : Control
 {
     private static readonly Font TotalFont = Theme.MakeFont(20f, true);
@@ -8,7 +8,7 @@ public sealed class DonutChart : Control
 
     public DonutChart()
     {
-        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
+        DoubleBuffered = ResizeRedraw = true;
         Height = 220;
         Font = Theme.Small;
     }
@@ -34,12 +34,10 @@ public sealed class DonutChart : Control
         var ring = new Rectangle((Width - legendW - d) / 2, (Height - d) / 2, d, d);
         var hole = Rectangle.Inflate(ring, -d / 7, -d / 7);
         g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-        if (total <= 0)
-            using (var empty = new SolidBrush(Theme.Border)) g.FillEllipse(empty, ring);
+        using (var empty = new SolidBrush(Theme.Border)) g.FillEllipse(empty, ring);
         float angle = -90;
-        foreach (var (series, value) in _slices)
+        foreach (var (series, value) in _slices.Where(s => s.Value > 0))
         {
-            if (value <= 0) continue;
             var sweep = (float)(360 * value / total);
             using var brush = new SolidBrush(series.Color);
             if (sweep >= 359.9f) g.FillEllipse(brush, ring);
@@ -47,32 +45,23 @@ public sealed class DonutChart : Control
             angle += sweep;
         }
         using (var back = new SolidBrush(BackColor)) g.FillEllipse(back, hole);
-        g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.Default;
+        g.SmoothingMode = default;
 
-        const TextFormatFlags center = TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix;
-        if (total <= 0)
-        {
-            TextRenderer.DrawText(g, EmptyText, Font, Rectangle.Inflate(hole, -8, 0), Theme.Muted,
-                center | TextFormatFlags.VerticalCenter | TextFormatFlags.WordBreak);
-        }
+        const TextFormatFlags center = TextFormatFlags.HorizontalCenter | TextFormatFlags.NoPrefix | TextFormatFlags.WordBreak;
+        var mid = hole.Y + hole.Height / 2;
+        if (total <= 0) Theme.Write(g, EmptyText, Font, Rectangle.Inflate(hole, -8, 0), Theme.Muted, center | TextFormatFlags.VerticalCenter);
         else
         {
-            var mid = hole.Y + hole.Height / 2;
-            TextRenderer.DrawText(g, total.ToString("N0"), TotalFont, new Rectangle(hole.X, mid - 34, hole.Width, 40), Theme.Text,
-                center | TextFormatFlags.Bottom | TextFormatFlags.SingleLine);
-            TextRenderer.DrawText(g, CenterCaption, Font, new Rectangle(hole.X + 6, mid + 6, hole.Width - 12, 34), Theme.Muted,
-                center | TextFormatFlags.WordBreak);
+            Theme.Write(g, total.ToString("N0"), TotalFont, new Rectangle(hole.X, mid - 34, hole.Width, 40), Theme.Text, center | TextFormatFlags.Bottom);
+            Theme.Write(g, CenterCaption, Font, new Rectangle(hole.X + 6, mid + 6, hole.Width - 12, 34), Theme.Muted, center);
         }
-
-        // legenda à direita: ponto, nome e valor
-        var y = Height / 2 - _slices.Length * 24 / 2;
+        // legenda: ponto, nome, valor e porcentagem
+        var y = Height / 2 - _slices.Length * 12;
         foreach (var (series, value) in _slices)
         {
             var x = Width - legendW;
-            using (var dot = new SolidBrush(series.Color)) g.FillEllipse(dot, x, y + 7, 10, 10);
-            var pct = total > 0 ? $" ({value / total:P0})" : "";
-            TextRenderer.DrawText(g, $"{series.Name}: {value:N0}{pct}", Font, new Rectangle(x + 16, y, legendW - 16, 24), Theme.Text,
-                TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix);
+            Theme.FillRound(g, new Rectangle(x, y + 7, 10, 10), 5, series.Color);
+            Theme.Write(g, $"{series.Name}: {value:N0}" + (total > 0 ? $" ({value / total:P0})" : ""), Font, new Rectangle(x + 16, y, legendW - 16, 24), Theme.Text);
             y += 24;
         }
     }

@@ -12,7 +12,7 @@ public sealed class StatTile : Control
     {
         _caption = caption;
         _accent = accent;
-        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
+        DoubleBuffered = ResizeRedraw = true;
         Size = new Size(200, 76);
         Margin = new Padding(0, 0, 14, 0);
     }
@@ -24,9 +24,8 @@ public sealed class StatTile : Control
         var g = e.Graphics;
         g.Clear(Parent?.BackColor ?? Theme.Surface);
         Theme.FillRound(g, new Rectangle(0, 0, Width - 1, Height - 1), 8, Theme.Card, Theme.Border);
-        using (var bar = new SolidBrush(_accent)) g.FillRectangle(bar, 0, 12, 4, Height - 24);
-        const TextFormatFlags flags = TextFormatFlags.SingleLine | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPrefix;
-        TextRenderer.DrawText(g, _caption, Theme.Small, new Rectangle(18, 10, Width - 26, 20), Theme.Muted, flags);
-        TextRenderer.DrawText(g, _value, ValueFont, new Rectangle(16, 30, Width - 24, Height - 34), _accent, flags);
+        Theme.Fill(g, _accent, new Rectangle(0, 12, 4, Height - 24));
+        Theme.Write(g, _caption, Theme.Small, new Rectangle(18, 8, Width - 26, 22), Theme.Muted);
+        Theme.Write(g, _value, ValueFont, new Rectangle(16, 30, Width - 24, Height - 36), _accent);
     }
 }

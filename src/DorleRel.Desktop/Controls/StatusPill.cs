@@ -1,13 +1,13 @@
 namespace DorleRel.Desktop;
 
-/// <summary>Pílula arredondada com um ponto colorido e um texto (estado da conexão no cabeçalho).</summary>
+/// <summary>Pílula arredondada com um ponto colorido e um texto (estado da conexão no cabeçalho escuro).</summary>
 public sealed class StatusPill : Control
 {
     private Color _dot = Theme.Muted;
 
     public StatusPill()
     {
-        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
+        DoubleBuffered = ResizeRedraw = true;
         Font = Theme.Small;
         ForeColor = Color.White;
         Height = 28;
@@ -23,23 +23,19 @@ public sealed class StatusPill : Control
     protected override void OnTextChanged(EventArgs e)
     {
         base.OnTextChanged(e);
+        // ancorada à direita cresce para a esquerda numa só mudança de limites
+        // (no Mono, mudar o tamanho e reposicionar no Resize deixava a pílula cortada)
         var width = TextRenderer.MeasureText(Text, Font).Width + 40;
-        // ancorada à direita: cresce para a esquerda numa única mudança de limites (no Mono,
-        // mudar o tamanho e depois a posição em Resize deixava a pílula cortada)
         if (Parent != null && (Anchor & AnchorStyles.Right) != 0) SetBounds(Right - width, Top, width, 28);
         else Size = new Size(width, 28);
-        Invalidate();
     }
 
     protected override void OnPaint(PaintEventArgs e)
     {
-        var g = e.Graphics;
         var back = Parent?.BackColor ?? Theme.BrandDark;
-        g.Clear(back);
-        // fundo claro translúcido sobre o cabeçalho escuro
-        Theme.FillRound(g, new Rectangle(0, 0, Width - 1, Height - 1), Height / 2, Theme.Blend(back, Color.White, 0.14), Theme.Blend(back, Color.White, 0.3));
-        Theme.FillRound(g, new Rectangle(13, Height / 2 - 4, 8, 8), 4, _dot);
-        TextRenderer.DrawText(g, Text, Font, new Rectangle(28, 0, Width - 34, Height), ForeColor,
-            TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix);
+        e.Graphics.Clear(back);
+        Theme.FillRound(e.Graphics, new Rectangle(0, 0, Width - 1, Height - 1), Height / 2, Theme.Blend(back, Color.White, 0.14), Theme.Blend(back, Color.White, 0.3));
+        Theme.FillRound(e.Graphics, new Rectangle(13, Height / 2 - 4, 8, 8), 4, _dot);
+        Theme.Write(e.Graphics, Text, Font, new Rectangle(28, 0, Width - 34, Height), ForeColor);
     }
 }

@@ -1,17 +1,16 @@
 namespace DorleRel.Desktop;
 
-/// <summary>Linha de abas sublinhadas; só guarda o índice, quem usa mostra o conteúdo.</summary>
+/// <summary>Linha de abas sublinhadas; só guarda o índice, quem usa mostra o conteúdo da aba.</summary>
 public sealed class TabStrip : Control
 {
     private readonly List<string> _tabs = new();
     private int _selected;
-    private int _hover = -1;
 
     public event EventHandler? SelectedIndexChanged;
 
     public TabStrip()
     {
-        SetStyle(ControlStyles.UserPaint | ControlStyles.AllPaintingInWmPaint | ControlStyles.OptimizedDoubleBuffer | ControlStyles.ResizeRedraw, true);
+        DoubleBuffered = ResizeRedraw = true;
         Dock = DockStyle.Top;
         Height = 42;
         Font = Theme.Label;
@@ -34,48 +33,30 @@ public sealed class TabStrip : Control
 
     public void SetTabText(int index, string text) { _tabs[index] = text; Invalidate(); }
 
-    private IEnumerable<Rectangle> TabBounds()
+    private List<Rectangle> TabBounds()
     {
         var x = 0;
-        foreach (var tab in _tabs)
-        {
-            var w = TextRenderer.MeasureText(tab, Font).Width + 32;
-            yield return new Rectangle(x, 0, w, Height);
-            x += w;
-        }
+        return _tabs.Select(t => { var w = TextRenderer.MeasureText(t, Font).Width + 32; x += w; return new Rectangle(x - w, 0, w, Height); }).ToList();
     }
-
-    private int HitTest(Point p) => TabBounds().ToList().FindIndex(r => r.Contains(p));
 
     protected override void OnMouseDown(MouseEventArgs e)
     {
         base.OnMouseDown(e);
-        if (e.Button == MouseButtons.Left && HitTest(e.Location) is var i and >= 0) SelectedIndex = i;
+        var i = TabBounds().FindIndex(r => r.Contains(e.Location));
+        if (e.Button == MouseButtons.Left && i >= 0) SelectedIndex = i;
     }
-
-    protected override void OnMouseMove(MouseEventArgs e)
-    {
-        base.OnMouseMove(e);
-        var i = HitTest(e.Location);
-        if (i != _hover) { _hover = i; Invalidate(); }
-    }
-
-    protected override void OnMouseLeave(EventArgs e) { base.OnMouseLeave(e); _hover = -1; Invalidate(); }
 
     protected override void OnPaint(PaintEventArgs e)
     {
         var g = e.Graphics;
         g.Clear(Parent?.BackColor ?? Theme.Surface);
-        using (var line = new SolidBrush(Theme.Border)) g.FillRectangle(line, 0, Height - 1, Width, 1);
-        var i = 0;
-        foreach (var r in TabBounds())
+        Theme.Fill(g, Theme.Border, new Rectangle(0, Height - 1, Width, 1));
+        var bounds = TabBounds();
+        for (var i = 0; i < bounds.Count; i++)
         {
-            var selected = i == _selected;
-            TextRenderer.DrawText(g, _tabs[i], Font, r, selected ? Theme.Brand : i == _hover ? Theme.Text : Theme.Muted,
-                TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix);
-            if (selected)
-                using (var accent = new SolidBrush(Theme.Brand)) g.FillRectangle(accent, r.X + 8, Height - 3, r.Width - 16, 3);
-            i++;
+            var r = bounds[i];
+            Theme.Write(g, _tabs[i], Font, r, i == _selected ? Theme.Brand : Theme.Muted, Theme.Line | TextFormatFlags.HorizontalCenter);
+            if (i == _selected) Theme.Fill(g, Theme.Brand, new Rectangle(r.X + 8, Height - 3, r.Width - 16, 3));
         }
     }
 }

@@ -186,7 +186,7 @@ public sealed partial class MainForm
         }
 
         var summary = $"{done} de {runs.Count} execução(ões) concluída(s): {okCount} com sucesso, {failCount} com erro.";
-        if (token.IsCancellationRequested) summary = "Sincronização cancelada. " + summary;
+        if (done < runs.Count) summary = "Sincronização cancelada. " + summary;
         _syncStatus.Text = $"Última sincronização ({DateTime.Now:HH:mm}): {summary}";
         if (errors.Count > 0)
             summary += " " + string.Join(" | ", errors.Take(3)) + (errors.Count > 3 ? $" (+{errors.Count - 3})" : "");
