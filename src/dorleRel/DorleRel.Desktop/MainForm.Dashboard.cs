@@ -189,7 +189,7 @@ public sealed partial class MainForm
         if (done < runs.Count) summary = "Sincronização cancelada. " + summary;
         _syncStatus.Text = $"Última sincronização ({DateTime.Now:HH:mm}): {summary}";
         if (errors.Count > 0)
-            summary += " " + string.Join(" | ", errors.Take(3)) + (errors.Count > 3 ? $" (+{errors.Count - 3})" : "");
+            summary += " " + string.Join(" | ", errors.Take(3).Select(e => e.Replace("\r", "").Replace('\n', ' '))) + (errors.Count > 3 ? $" (+{errors.Count - 3})" : "");
         ShowMessage(summary, failCount == 0);
         await RefreshDashboardAsync();
         if (_hasAdvancedAccess) await SafeLoadResultsAsync();
