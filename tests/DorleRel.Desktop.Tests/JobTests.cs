@@ -406,7 +406,8 @@ public class JobTests
     public void Job16_FindsDownloadsAndStartsUpdate()
     {
         var setup = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/update/DorleRel-Setup.exe"));
-        using var server = new LocalServer(18765, path => path.EndsWith(".exe") ? setup
+        var installer = new byte[3000000]; // não é um programa: o instalador não inicia
+        using var server = new LocalServer(18765, path => path.EndsWith(".exe") ? installer
             : System.Text.Encoding.UTF8.GetBytes("{\"version\":\"9.9.9\",\"publishedAt\":\"2026-12-01\",\"notes\":\"Novidades\",\"url\":\"http://localhost:18765/DorleRel-Setup.exe\"}"));
         var env = Path.Combine(AppContext.BaseDirectory, ".env");
         var original = File.ReadAllText(env);
@@ -423,6 +424,9 @@ public class JobTests
 
             var check = app.Form.Begin("CheckUpdatesAsync", true);
             Ui.Answer("Atualização", "Atualizar agora");
+            Ui.Until(() => Application.OpenForms.OfType<UpdateForm>().Any(f => Ui.All(f).OfType<Button>().Any(b => b.Text == "Tentar de novo")), "falha do instalador");
+            installer = setup;
+            Assert.Contains("A instalação precisa da permissão de administrador.", Ui.Answer("Atualização", "Tentar de novo"));
             Ui.Wait(check);
             Assert.True(Ui.Run(() => app.Form.IsDisposed || !app.Form.Visible));
             Assert.Equal(setup, File.ReadAllBytes(Path.Combine(Path.GetTempPath(), "DorleRel-Setup.exe")));

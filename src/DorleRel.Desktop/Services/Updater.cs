@@ -28,6 +28,7 @@ public static class Updater
     }
 
     /// <summary>Baixa o instalador para a pasta temporária; o arquivo parcial é apagado se cancelar ou falhar.</summary>
+    // ConfigureAwait(false): o fim chega à janela depois dos avisos de progresso já na fila, sem sobrescrever o texto dela.
     public static async Task<string> DownloadAsync(UpdateManifest manifest, IProgress<(long Read, long? Total)> progress, CancellationToken token)
     {
         var uri = new Uri(manifest.Url);
@@ -35,20 +36,20 @@ public static class Updater
         var path = Path.Combine(Path.GetTempPath(), string.IsNullOrWhiteSpace(name) ? "DorleRel-Setup.exe" : name);
         try
         {
-            using var resp = await Http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, token);
+            using var resp = await Http.GetAsync(uri, HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false);
             resp.EnsureSuccessStatusCode();
             var total = resp.Content.Headers.ContentLength;
-            using (var source = await resp.Content.ReadAsStreamAsync())
+            using (var source = await resp.Content.ReadAsStreamAsync().ConfigureAwait(false))
             using (var target = File.Create(path))
             {
                 var buffer = new byte[81920];
                 long read = 0;
                 int n;
                 progress.Report((0, total));
-                while ((n = await source.ReadAsync(buffer, 0, buffer.Length, token)) > 0)
+                while ((n = await source.ReadAsync(buffer, 0, buffer.Length, token).ConfigureAwait(false)) > 0)
                 {
                     token.ThrowIfCancellationRequested();
-                    await target.WriteAsync(buffer, 0, n, token);
+                    await target.WriteAsync(buffer, 0, n, token).ConfigureAwait(false);
                     read += n;
                     progress.Report((read, total));
                 }
