@@ -134,7 +134,7 @@ async Task<(int Rows, string Error)> RunOnce(Query q, DbCfg db, int? empresaId)
         s.QueryResults.Add(new(q.Id, DateTime.UtcNow, error == "", count, emp?.Descritivo ?? "", emp?.CnpjCpf ?? "", file, error));
         var today = DateTime.Now.ToString("yyyy-MM-dd");
         var (d, ok) = (s.Counters.GetValueOrDefault(today) ?? new(0, 0, 0), error == "" ? 1 : 0);
-        s.Counters[today] = new(d.Rows + count, d.Success + ok, d.Errors + 1 - ok);
+        s.Counters[today] = new(d.Rows + count * ok, d.Success + ok, d.Errors + 1 - ok);
     });
     return (count, error == "" || empresaId == null ? error : $"Empresa {empresaId}: {error}");
 }

@@ -48,8 +48,8 @@ public class JobTests
         using (var app = new App())
         {
             Assert.Equal("Conectado · localhost:" + port, app.Form.Get<StatusPill>("_statusPill").Text);
+            Ui.Until(() => app.Form.Get<Label>("_pInfo").Text != "", "painel preenchido");
             Assert.Contains("Loja VR", Names(app.Form.Get<ListView>("_dbList")));
-            Assert.NotEqual("", app.Form.Get<Label>("_pInfo").Text);
         }
 
         EnvHelper.WritePort("18099");
@@ -369,12 +369,16 @@ public class JobTests
         Ui.Answer("Zerar contadores", "Yes");
         Ui.Wait(reset);
         Assert.Equal("Contadores zerados.", app.Message);
-        Assert.StartsWith("0 consulta(s) hoje", app.Form.Get<Label>("_pTodaySummary").Text);
+        Assert.StartsWith("0 hoje", app.Form.Get<Label>("_pTodaySummary").Text);
 
+        app.Api.ExecuteQueryAsync(query.Id, db.Id, [1]).Wait();
+        query.WebhookUrl = "http://localhost:9/"; // webhook fora do ar: as linhas não foram enviadas
+        app.Api.UpdateQueryAsync(query.Id, query).Wait();
         app.Api.ExecuteQueryAsync(query.Id, db.Id, [1]).Wait();
         app.Form.Await("RefreshDashboardAsync");
         Assert.Equal("3 linha(s) no período · 3 hoje", app.Form.Get<Label>("_pRowsSummary").Text);
-        Assert.Equal("1 consulta(s) no período: 1 com sucesso, 0 com erro", app.Form.Get<Label>("_pRunsSummary").Text);
+        Assert.Equal("2 consulta(s) no período: 1 com sucesso, 1 com erro", app.Form.Get<Label>("_pRunsSummary").Text);
+        Assert.Equal("2 hoje: 1 com sucesso, 1 com erro", app.Form.Get<Label>("_pTodaySummary").Text);
         Assert.StartsWith("Atualizado às", app.Form.Get<Label>("_pInfo").Text);
     }
 

@@ -106,7 +106,7 @@ public sealed partial class MainForm
             int ok = days.Sum(d => d.Success), errors = days.Sum(d => d.Errors);
             _pRowsSummary.Text = $"{days.Sum(d => d.Rows):N0} linha(s) no período · {today.Rows:N0} hoje";
             _pRunsSummary.Text = $"{ok + errors:N0} consulta(s) no período: {ok:N0} com sucesso, {errors:N0} com erro";
-            _pTodaySummary.Text = $"{today.Success + today.Errors:N0} consulta(s) hoje: {today.Success:N0} com sucesso, {today.Errors:N0} com erro";
+            _pTodaySummary.Text = $"{today.Success + today.Errors:N0} hoje: {today.Success:N0} com sucesso, {today.Errors:N0} com erro";
             _pInfo.ForeColor = Theme.Muted;
             _pInfo.Text = $"Atualizado às {DateTime.Now:HH:mm:ss} · atualiza sozinho a cada {_dashboardTimer.Interval / 1000} segundos.";
         }
