@@ -109,7 +109,10 @@ app.MapPost("/api/queries/preview", async (PreviewReq r) =>
 // Uma execução: arquivo em results/, webhook, QueryResult e contadores do dia. Devolve (linhas, erro).
 async Task<(int Rows, string Error)> RunOnce(Query q, DbCfg db, int? empresaId)
 {
-    var emp = store.Get(s => s.Empresas.Find(e => e.Id == empresaId));
+    // Empresa do próprio sistema (Arius: tabela EMPRESAS), senão a guardada.
+    List<Empresa> own;
+    try { own = empresaId == null ? [] : await EmpresasOf(db); } catch (Exception) { own = []; }
+    var emp = own.Find(e => e.Id == empresaId) ?? store.Get(s => s.Empresas.Find(e => e.Id == empresaId));
     int count = 0;
     string file = "", error = "";
     try

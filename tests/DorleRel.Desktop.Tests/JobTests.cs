@@ -234,14 +234,20 @@ public class JobTests
     {
         using var app = new App().Unlocked();
         var (db, _) = Fresh(app.Api);
-        app.Api.CreateQueryAsync(new QueryConfig { Name = "Vendas 2", DbConfigId = db.Id, Sql = VendasSql, Schedule = "0 08 * * *", Enabled = true }).Wait();
+        app.Api.GenerateEmpresasAsync(new GenerateEmpresasRequest { Empresas = [Row(2, "", "")] }).Wait(); // empresa 2 só na tabela EMPRESAS do Arius
+        var arius = app.Api.CreateDatabaseAsync(new DatabaseConfig
+        {
+            Type = "oracle", Description = "Arius Centro", TnsNames = "LOJA1", TnsAdminPath = TnsFolder, Username = "dorlerel", Password = "dorlerel"
+        }).Result;
+        using var webhook = new LocalServer(18767, _ => []);
+        var query2 = app.Api.CreateQueryAsync(new QueryConfig { Name = "Vendas 2", DbConfigId = db.Id, Sql = VendasSql, Schedule = "0 08 * * *", Enabled = true, EmpresaIds = [2], WebhookUrl = webhook.Url }).Result;
         var before = app.Api.GetResultsAsync().Result.Count;
         app.Form.Await("LoadSistemaAsync");
         app.Form.Await("LoadAdvancedAsync");
         Ui.Run(() =>
         {
             app.Form.Get<CheckToggle>("_qSelectAll").CallHere("OnClick", EventArgs.Empty);
-            app.Form.Get<CheckDropDown>("_qRunDatabases").Get<HashSet<string>>("_checked").Add(db.Id);
+            app.Form.Get<CheckDropDown>("_qRunDatabases").Get<HashSet<string>>("_checked").Add(arius.Id);
         });
         var run = app.Form.Begin("RunQueueAsync");
         Ui.Answer("Executar em fila", "Yes");
@@ -249,6 +255,9 @@ public class JobTests
         Assert.StartsWith("2 de 2 execução(ões) concluída(s): 2 com sucesso, 0 com erro.", app.Message);
         Ui.Run(() => Assert.All(app.Form.Get<ListView>("_qList").Items.Cast<ListViewItem>(), i => Assert.Equal("OK (1/1)", i.SubItems[3].Text)));
         Assert.Equal(before + 2, app.Api.GetResultsAsync().Result.Count);
+        Assert.Contains("\"cnpj\": \"98765432000110\"", webhook.Bodies.Single());
+        var result = app.Api.GetResultsAsync().Result.Single(r => r.QueryId == query2.Id);
+        Assert.Equal(("Mercado Norte Ltda", "98765432000110"), (result.RazaoSocial, result.Cnpj));
     }
 
     [Fact]
