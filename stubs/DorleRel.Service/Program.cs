@@ -107,11 +107,9 @@ app.MapPost("/api/queries/preview", async (PreviewReq r) =>
 });
 
 // Uma execução: arquivo em results/, webhook, QueryResult e contadores do dia. Devolve (linhas, erro).
-async Task<(int Rows, string Error)> RunOnce(Query q, DbCfg db, int? empresaId)
+// A empresa vem das do próprio sistema (own; Arius: tabela EMPRESAS), senão das guardadas.
+async Task<(int Rows, string Error)> RunOnce(Query q, DbCfg db, int? empresaId, List<Empresa> own)
 {
-    // Empresa do próprio sistema (Arius: tabela EMPRESAS), senão a guardada.
-    List<Empresa> own;
-    try { own = empresaId == null ? [] : await EmpresasOf(db); } catch (Exception) { own = []; }
     var emp = own.Find(e => e.Id == empresaId) ?? store.Get(s => s.Empresas.Find(e => e.Id == empresaId));
     int count = 0;
     string file = "", error = "";
@@ -148,11 +146,13 @@ app.MapPost("/api/queries/{id}/execute", async (string id, ExecReq? r) =>
     if (FindDb(string.IsNullOrEmpty(r?.DbConfigId) ? q.DbConfigId : r.DbConfigId) is not { } db) return Err(404, "Sistema não encontrado.");
     var ids = r?.EmpresaIds is { Count: > 0 } given ? given : q.EmpresaIds;
     List<int?> runs = ids.Count > 0 ? ids.Select(i => (int?)i).ToList() : [null];
+    List<Empresa> own;
+    try { own = ids.Count > 0 ? await EmpresasOf(db) : []; } catch (Exception) { own = []; } // lidas uma vez por execução
     int rows = 0, ok = 0;
     var errors = new List<string>();
     foreach (var empresaId in runs)
     {
-        var (n, error) = await RunOnce(q, db, empresaId);
+        var (n, error) = await RunOnce(q, db, empresaId, own);
         rows += n;
         if (error == "") ok++; else errors.Add(error);
     }
