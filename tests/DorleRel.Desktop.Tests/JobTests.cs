@@ -420,8 +420,9 @@ public class JobTests
     {
         var setup = File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/update/DorleRel-Setup.exe"));
         var installer = new byte[3000000]; // não é um programa: o instalador não inicia
+        var url = "http://" + Environment.MachineName + ":18765/DorleRel-Setup.exe"; // sem HTTPS, fora deste PC: recusado
         using var server = new LocalServer(18765, path => path.EndsWith(".exe") ? installer
-            : System.Text.Encoding.UTF8.GetBytes("{\"version\":\"9.9.9\",\"publishedAt\":\"2026-12-01\",\"notes\":\"Novidades\",\"url\":\"http://localhost:18765/DorleRel-Setup.exe\"}"));
+            : System.Text.Encoding.UTF8.GetBytes("{\"version\":\"9.9.9\",\"publishedAt\":\"2026-12-01\",\"notes\":\"Novidades\",\"url\":\"" + url + "\"}"));
         var env = Path.Combine(AppContext.BaseDirectory, ".env");
         var original = File.ReadAllText(env);
         var log = Path.Combine(Path.GetTempPath(), "DorleRel-Setup.log");
@@ -430,7 +431,10 @@ public class JobTests
         {
             File.WriteAllText(env, original.Replace("UPDATE_URL=http://localhost:9/", "UPDATE_URL=" + server.Url));
             using var app = new App();
+            Ui.Answer("Atualização", "Atualizar agora");
+            Ui.Until(() => Application.OpenForms.OfType<UpdateForm>().Any(f => Ui.All(f).OfType<Label>().Any(l => l.Text.EndsWith("não usa HTTPS."))), "endereço recusado");
             Ui.Answer("Atualização", "Depois");
+            url = "http://localhost:18765/DorleRel-Setup.exe";
             Ui.Until(() => app.Form.Get<string?>("_updatePostponed") == "9.9.9", "versão adiada");
             Assert.Equal("Nova versão 9.9.9 disponível", app.Form.Get<Label>("_aboutUpdateStatus").Text);
             app.Form.Await("CheckUpdatesAsync", false);

@@ -18,7 +18,7 @@ public static class Updater
     {
         var url = EnvHelper.Read("UPDATE_URL", DefaultManifestUrl);
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(30));
-        using var resp = await Http.GetAsync(url, cts.Token);
+        using var resp = await Http.GetAsync(SecureUri(url), cts.Token);
         resp.EnsureSuccessStatusCode();
         var json = await resp.Content.ReadAsStringAsync();
         var manifest = JsonSerializer.Deserialize<UpdateManifest>(json, new JsonSerializerOptions(JsonSerializerDefaults.Web));
@@ -31,7 +31,7 @@ public static class Updater
     // ConfigureAwait(false): o fim chega à janela depois dos avisos de progresso já na fila, sem sobrescrever o texto dela.
     public static async Task<string> DownloadAsync(UpdateManifest manifest, IProgress<(long Read, long? Total)> progress, CancellationToken token)
     {
-        var uri = new Uri(manifest.Url);
+        var uri = SecureUri(manifest.Url);
         var name = Path.GetFileName(Uri.UnescapeDataString(uri.AbsolutePath));
         var path = Path.Combine(Path.GetTempPath(), string.IsNullOrWhiteSpace(name) ? "DorleRel-Setup.exe" : name);
         try
@@ -75,6 +75,15 @@ public static class Updater
         {
             return false;
         }
+    }
+
+    // O instalador roda como administrador: manifesto e instalador só por HTTPS, que não pode ser trocado no caminho (ou deste PC).
+    private static Uri SecureUri(string url)
+    {
+        var uri = new Uri(url);
+        if (uri.Scheme != Uri.UriSchemeHttps && !uri.IsLoopback)
+            throw new InvalidOperationException("o endereço " + uri.GetLeftPart(UriPartial.Authority) + " não usa HTTPS.");
+        return uri;
     }
 
     // "v1.2" / "1.2.0-beta+abc" -> 1.2.0.0, para comparar versões de tamanhos diferentes
