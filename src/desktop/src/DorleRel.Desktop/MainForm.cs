@@ -230,6 +230,7 @@ public sealed partial class MainForm
         _panelDbDetails.Visible = isOracle || isPostgres;
         _panelDbDetails.SuspendLayout();
         DetachDbFields();
+        foreach (var old in _panelDbDetails.Controls.Cast<Control>().ToList()) old.Dispose(); // painéis e rótulos da montagem anterior
         _panelDbDetails.Controls.Clear();
         var fields = new List<Control>();
         if (isOracle)
