@@ -158,6 +158,7 @@ public class JobTests
         var arius = app.Api.GetDatabasesAsync().Result.Where(d => d.Type == "oracle").OrderBy(d => d.TnsNames).ToList();
         Assert.Equal(["LOJA1", "LOJA2"], arius.Select(d => d.TnsNames));
         Assert.Equal([1], arius[0].EmpresaIds);
+        Assert.Equal(150, tns.Height); // a lista não encolhe a cada montagem dos campos
     }
 
     [Fact]

@@ -196,8 +196,8 @@ public sealed partial class MainForm
 
     private Control WrapTnsList()
     {
-        // Painel: rótulo sobre a lista.
-        var wrap = new Panel { Height = 24 + _dbTnsList.Height + 8, Padding = new Padding(0, 0, GridGutter, 8) };
+        // Painel: rótulo sobre a lista (com a moldura, 12 px maior que ela).
+        var wrap = new Panel { Height = 24 + _dbTnsList.Height + 12 + 8, Padding = new Padding(0, 0, GridGutter, 8) };
         var label = new Label { Text = "Bancos no tnsnames.ora", Dock = DockStyle.Top, Height = 24, Font = Theme.Label, ForeColor = Theme.Text };
         var frame = Theme.Frame(_dbTnsList);
         frame.Dock = DockStyle.Fill;
