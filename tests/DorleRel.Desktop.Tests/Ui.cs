@@ -28,6 +28,12 @@ internal static class Ui
         _thread.SetApartmentState(ApartmentState.STA);
         _thread.Start();
         ready.Wait();
+        // Ao descarregar o domínio, os finalizadores liberam recursos do X: o laço termina antes, sem disputar a conexão com eles.
+        AppDomain.CurrentDomain.DomainUnload += (_, _) =>
+        {
+            context!.Post(_ => Application.ExitThread(), null);
+            _thread.Join(Timeout);
+        };
         return context!;
     }
 
