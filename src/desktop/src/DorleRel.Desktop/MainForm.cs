@@ -196,10 +196,10 @@ public sealed partial class MainForm
 
     private Control WrapTnsList()
     {
-        // Painel: rótulo sobre a lista (com a moldura, 12 px maior que ela).
-        var wrap = new Panel { Height = 24 + _dbTnsList.Height + 12 + 8, Padding = new Padding(0, 0, GridGutter, 8) };
-        var label = new Label { Text = "Bancos no tnsnames.ora", Dock = DockStyle.Top, Height = 24, Font = Theme.Label, ForeColor = Theme.Text };
+        // Painel: rótulo sobre a lista (na sua moldura).
         var frame = Theme.Frame(_dbTnsList);
+        var wrap = new Panel { Height = 24 + frame.Height + 8, Padding = new Padding(0, 0, GridGutter, 8) };
+        var label = new Label { Text = "Bancos no tnsnames.ora", Dock = DockStyle.Top, Height = 24, Font = Theme.Label, ForeColor = Theme.Text };
         frame.Dock = DockStyle.Fill;
         wrap.Controls.Add(frame);
         wrap.Controls.Add(label);
