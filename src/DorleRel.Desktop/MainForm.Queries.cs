@@ -164,7 +164,7 @@ public sealed partial class MainForm
             ResetQueryForm();
             _queries = await _api.GetQueriesAsync();
             RefreshQueryList();
-            _cfgTabs.SelectedIndex = 3;
+            _cfgTabs.SelectedIndex = CfgQueryList;
             ShowMessage($"Consulta \"{cfg.Name}\" salva.", true);
         }
         catch (Exception ex)
@@ -209,7 +209,7 @@ public sealed partial class MainForm
         UpdateSchedulePanels();
         UpdateCronPreview();
         SetFormMode("Editando: " + q.Name);
-        _cfgTabs.SelectedIndex = 4;
+        _cfgTabs.SelectedIndex = CfgQueryForm;
         _qFormPane.AutoScrollPosition = Point.Empty;
         _qName.Focus();
     }
@@ -217,7 +217,7 @@ public sealed partial class MainForm
     // Reflete no formulário se ele está criando uma consulta nova ou editando uma existente
     private void SetFormMode(string? editingTitle)
     {
-        _cfgTabs.SetTabText(4, editingTitle ?? "Nova consulta / edição");
+        _cfgTabs.SetTabText(CfgQueryForm, editingTitle ?? "Nova consulta / edição");
         var title = _qFormCard.Controls.OfType<Label>().FirstOrDefault(l => l.Font == Theme.CardTitle);
         if (title != null) title.Text = editingTitle ?? "Nova consulta";
     }

@@ -60,7 +60,7 @@ public sealed partial class MainForm
         for (var i = 0; i < _resultFilters.Length; i++)
         {
             Control filter;
-            if (i == 2)
+            if (i == ResultColStatus)
             {
                 var combo = new ComboBox { DropDownStyle = ComboBoxStyle.DropDownList };
                 combo.Items.AddRange(["Todos", "Sucesso", "Erro"]);
@@ -192,7 +192,7 @@ public sealed partial class MainForm
                     var value = cells[i];
                     // CNPJ: compara também sem a máscara, nos dois sentidos.
                     var found = value.Contains(term, StringComparison.CurrentCultureIgnoreCase)
-                                || (i == 5 && OnlyDigits(term) is { Length: > 0 } digits
+                                || (i == ResultColCnpj && OnlyDigits(term) is { Length: > 0 } digits
                                     && OnlyDigits(value).Contains(digits, StringComparison.Ordinal));
                     if (!found) return false;
                     break;

@@ -66,7 +66,7 @@ public sealed partial class MainForm
         _dbTabs.AddTab("Conectar sistema");
         _dbTabs.AddTab("Sistemas configurados");
         add(_dbTabs);
-        add(new Spacer(ChartDays));
+        add(new Spacer(14));
 
         // Só os campos comuns ficam aqui; as opções do sistema escolhido entram embaixo deles.
         var formCard = new CardPanel("Conectar sistema", "Escolha o sistema e preencha os dados de conexão. A conexão é testada antes de salvar.")
@@ -247,7 +247,7 @@ public sealed partial class MainForm
                 fields.Add(_tnsHint);
                 fields.Add(GridRow((WrapTnsList(), 4)));
                 var tnsActions = ButtonRow(_btnMarkAllTns, _btnAddAllTns);
-                tnsActions.Padding = new Padding(0, 0, 0, ChartDays);
+                tnsActions.Padding = new Padding(0, 0, 0, 14);
                 foreach (Control c in tnsActions.Controls) c.Margin = new Padding(0, 0, 8, 0);
                 fields.Add(tnsActions);
                 if (_dbTnsList.Items.Count == 0)
