@@ -86,7 +86,7 @@ public sealed partial class MainForm
         var restartWarning = new Label
         {
             Text = "Alterar a porta exige reiniciar o serviço para aplicar.", Height = 34,
-            Padding = new Padding(12, 0, 12, 0), TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
+            Padding = new Padding(12, 0, 12, 0), TextAlign = ContentAlignment.MiddleLeft,
             BackColor = Theme.WarningSoft, ForeColor = Theme.Warning
         };
         var row = new Panel { Height = 70 };

@@ -32,7 +32,7 @@ public sealed partial class MainForm
         _syncProgress = new ProgressBar { Height = 6, Style = ProgressBarStyle.Continuous, Visible = false };
         _syncStatus = new Label
         {
-            Height = 26, ForeColor = Theme.Muted, Font = Theme.Small, TextAlign = System.Drawing.ContentAlignment.MiddleLeft
+            Height = 26, ForeColor = Theme.Muted, Font = Theme.Small, TextAlign = ContentAlignment.MiddleLeft
         };
         add(new CardPanel("Sincronização", "Envia agora os dados de todas as consultas, para todas as empresas de cada banco configurado.")
             .Stack([ButtonRow(_btnSync, _btnCancelSync), new Spacer(8), _syncProgress, _syncStatus]));
@@ -40,12 +40,12 @@ public sealed partial class MainForm
         add(new Spacer(GridGutter));
 
         _pRowsChart = new BarChart { Unit = "linhas" };
-        _pRowsSummary = new Label { Height = 26, ForeColor = Theme.Muted, Font = Theme.Small, TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
+        _pRowsSummary = new Label { Height = 26, ForeColor = Theme.Muted, Font = Theme.Small, TextAlign = ContentAlignment.MiddleLeft };
         var rowsCard = new CardPanel("Linhas enviadas por dia", $"Últimos {ChartDays} dias.")
             .Stack([_pRowsSummary, new Spacer(6), _pRowsChart]);
 
         _pTodayChart = new DonutChart { CenterCaption = "consultas hoje", EmptyText = "nenhuma consulta hoje" };
-        _pTodaySummary = new Label { Height = 26, ForeColor = Theme.Muted, Font = Theme.Small, TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
+        _pTodaySummary = new Label { Height = 26, ForeColor = Theme.Muted, Font = Theme.Small, TextAlign = ContentAlignment.MiddleLeft };
         var todayCard = new CardPanel("Hoje", "Consultas executadas hoje por resultado.")
             .Stack([_pTodaySummary, new Spacer(6), _pTodayChart]);
 
@@ -67,14 +67,14 @@ public sealed partial class MainForm
 
         add(new Spacer(GridGutter));
         _pRunsChart = new BarChart { Unit = "consultas" };
-        _pRunsSummary = new Label { Height = 26, ForeColor = Theme.Muted, Font = Theme.Small, TextAlign = System.Drawing.ContentAlignment.MiddleLeft };
+        _pRunsSummary = new Label { Height = 26, ForeColor = Theme.Muted, Font = Theme.Small, TextAlign = ContentAlignment.MiddleLeft };
         add(new CardPanel("Consultas por dia", $"Execuções dos últimos {ChartDays} dias, separadas em sucesso e erro.")
             .Stack([_pRunsSummary, new Spacer(6), _pRunsChart]));
 
         _pInfo = new Label
         {
             Dock = DockStyle.Top, Height = 34,
-            ForeColor = Theme.Muted, Font = Theme.Small, TextAlign = System.Drawing.ContentAlignment.MiddleLeft
+            ForeColor = Theme.Muted, Font = Theme.Small, TextAlign = ContentAlignment.MiddleLeft
         };
         add(_pInfo);
 

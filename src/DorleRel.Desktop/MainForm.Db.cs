@@ -144,9 +144,9 @@ public sealed partial class MainForm
 
             ShowMessage("Sistema salvo com sucesso.", true);
         }
-        catch (Exception exEmp)
+        catch (Exception ex)
         {
-            ShowMessage(exEmp.Message, false);
+            ShowMessage(ex.Message, false);
         }
     }
 

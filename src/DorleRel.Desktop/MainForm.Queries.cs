@@ -262,9 +262,9 @@ public sealed partial class MainForm
         // Fila = consultas marcadas; se nenhuma estiver marcada, usa a selecionada
         var queries = _queries.Where(q => _checkedQueryIds.Contains(q.Id)).ToList();
         if (queries.Count == 0 && _qList.SelectedItems.Count == 1
-                               && _qList.SelectedItems[0].Tag is QueryConfig unchecked0)
+                               && _qList.SelectedItems[0].Tag is QueryConfig selectedQuery)
         {
-            queries.Add(unchecked0);
+            queries.Add(selectedQuery);
         }
         if (queries.Count == 0)
         {
@@ -281,7 +281,7 @@ public sealed partial class MainForm
 
         // Consulta em edição: usa o sistema e as empresas recém-marcadas na tela,
         // sem exigir salvar antes (mesma ideia da visualização).
-        var formQueryId = _editingQuery ? _editingQueryId! : "";
+        var formQueryId = _editingQuery ? _editingQueryId : "";
         var formDbId = _qSystem.SelectedValue?.ToString() ?? "";
         List<int>? formEmpresaIds = null;
         if (formQueryId.Length > 0 && _qEmpresas != null && _qEmpresas.Items.Count > 0)

@@ -354,10 +354,10 @@ public sealed partial class MainForm
         if (_api == null) return;
         try
         {
-            var msg = await _api.DetectTnsAdminAsync();
-            if (!string.IsNullOrWhiteSpace(msg.Path))
+            var detected = await _api.DetectTnsAdminAsync();
+            if (!string.IsNullOrWhiteSpace(detected.Path))
             {
-                _dbTnsAdmin.Text = msg.Path;
+                _dbTnsAdmin.Text = detected.Path;
                 _tnsHint.ForeColor = Theme.Success;
                 _tnsHint.Text = "TNS_ADMIN detectado automaticamente.";
                 await LoadTnsEntriesAsync();
@@ -365,7 +365,7 @@ public sealed partial class MainForm
             else
             {
                 _tnsHint.ForeColor = Theme.Danger;
-                _tnsHint.Text = msg.Error.Length > 0 ? msg.Error : "Não foi possível detectar o TNS_ADMIN.";
+                _tnsHint.Text = detected.Error.Length > 0 ? detected.Error : "Não foi possível detectar o TNS_ADMIN.";
             }
         }
         catch (Exception e)

@@ -141,7 +141,7 @@ public sealed partial class MainForm : Form
     // cache das empresas e ids pendentes
     private readonly Dictionary<string, List<Empresa>> _empresasCache = new();
     private HashSet<int> _pendingEmpresaIds = new();
-    private System.Windows.Forms.Control[] _resultFilters = Array.Empty<Control>(); // filtros da página Resultados
+    private Control[] _resultFilters = Array.Empty<Control>(); // filtros da página Resultados
 
     private readonly System.Windows.Forms.Timer _dashboardTimer = new() { Interval = 15000 };
 
